@@ -54,7 +54,7 @@ namespace aldenoCore.Data
         public static DataTable LoadTable(string tableName)
         {
             if (ServerSettings.Instance.SelectedDatabaseProvider == AldenoDatabaseProviderSelection.AldenoDb)
-                return ReadEdb().Tables[tableName].Copy();
+                return ReadEdb().Tables[tableName];
 
             using (var connection = CreateConnection())
             using (var adapter = new SqlDataAdapter("SELECT * FROM " + tableName, connection))

@@ -6,7 +6,7 @@ using System.ServiceProcess;
 namespace aldenoCore.Classes.Util
 {
     /// <summary>
-    /// Finds, sets the start type of and starts Windows services, found by service name or display name.
+    /// Windows services, found by service name or display name: installed, start type and start.
     /// </summary>
     public static class ServiceUtil
     {
