@@ -72,10 +72,7 @@ namespace aldenoCore.Data
         {
             if (ServerSettings.Instance.SelectedDatabaseProvider == AldenoDatabaseProviderSelection.AldenoDb)
             {
-                var dataSet = ReadEdb();
-                dataSet.Tables.Remove(table.TableName);
-                dataSet.Tables.Add(table.Copy());
-                dataSet.WriteXml(EdbPath, XmlWriteMode.WriteSchema);
+                table.DataSet.WriteXml(EdbPath, XmlWriteMode.WriteSchema);
                 return;
             }
 
