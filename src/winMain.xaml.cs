@@ -326,8 +326,14 @@ namespace lanroDor
                                 backup.Database = ServerSettings.Instance.MsSqlServerDatabaseName;
                                 BackupDeviceItem bd = new BackupDeviceItem(backupFile, DeviceType.File);
                                 backup.Devices.Add(bd);
-                                backup.SqlBackup(server);
-                                sconnection.Disconnect();
+                                try
+                                {
+                                    backup.SqlBackup(server);
+                                }
+                                finally
+                                {
+                                    sconnection.Disconnect();
+                                }
                                 return true;
 
                         }
@@ -547,12 +553,14 @@ namespace lanroDor
                 catch (Exception e)
                 {
                     DebugLogger.WriteException(e);
+                    System.Windows.MessageBox.Show(StringExt.GetStringFromResource("UpdaterMainFormUnableToContactServer"), StringExt.GetStringFromResource("UpdaterMainFormUnableToContactServerTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
+                    return false;
                 }
             }
 
             var serverVersion = ServerSettings.Instance.ServerVersion;
 
-            if (!string.IsNullOrEmpty(latestVersion.Version) &&
+            if (latestVersion != null && !string.IsNullOrEmpty(latestVersion.Version) &&
                 !string.IsNullOrEmpty(serverVersion) &&
                 (new Version(serverVersion) < new Version(latestVersion.Version)))
             {
@@ -614,6 +622,8 @@ namespace lanroDor
                     while (slice < _update.UpdateSizeBytes)
                     {
                         var count = _update.UpdateData.Read(buffer, 0, sliceSize);
+                        if (count == 0)
+                            throw new EndOfStreamException();
                         slice += count;
                         file.Write(buffer, 0, count);
                         var percentComplete = ((double)slice / _update.UpdateSizeBytes) * 100;
@@ -622,6 +632,7 @@ namespace lanroDor
                     }
                 }
             }
+            _update.UpdateData.Close();
             return true;
         }
 
@@ -636,7 +647,8 @@ namespace lanroDor
             //check the version of the updater let's compare it to the latest version
             var updatesDir2 = Path.Combine(aldenoInstall, "Updates");
             //move updater out to temporary folder
-            if (_myVersion.CompareTo(_update.UpdateInfo.Version) < 0)
+            Version myVersion;
+            if (!Version.TryParse(_myVersion, out myVersion) || myVersion < new Version(_update.UpdateInfo.Version))
             {
                 var updateFile = Path.Combine(updatesDir2, CreateUpdateFileName(_update.UpdateInfo.Version));
                 if (File.Exists(updateFile))
@@ -707,7 +719,7 @@ namespace lanroDor
                     var latestVersion = srv.GetLatestVersion(ServerSettings.Instance.LicenseKey, "en", 5);
                     if (latestVersion == null)
                         return false;
-                    return (_finalVersion.CompareTo(latestVersion.Version) < 0);
+                    return (new Version(_finalVersion) < new Version(latestVersion.Version));
                 }
                 catch (Exception e)
                 {
@@ -766,6 +778,7 @@ namespace lanroDor
 
         private void CheckAndDoUpdate()
         {
+            var serverStopped = false;
             try
             {
                 Dispatcher.BeginInvoke(new Action<UpdateStep, int>(UpdateDisplay), UpdateStep.CheckAMP, -1);
@@ -786,6 +799,7 @@ namespace lanroDor
 
                 Dispatcher.BeginInvoke(new Action<UpdateStep, int>(UpdateDisplay), UpdateStep.StopServer, -1);
 
+                serverStopped = true;
                 if (!KillServerAndTray())
                 {
                     Dispatcher.BeginInvoke(new Action(CancelUpdate));
@@ -807,6 +821,7 @@ namespace lanroDor
 
                     if (!DownloadUpdateFiles())
                     {
+                        LaunchServerAndTray();
                         Dispatcher.BeginInvoke(new Action(CancelUpdate));
                         return;
                     }
@@ -823,6 +838,7 @@ namespace lanroDor
 
                     if (!ApplyUpdateFiles())
                     {
+                        LaunchServerAndTray();
                         Dispatcher.BeginInvoke(new Action(CancelUpdate));
                         return;
                     }
@@ -841,6 +857,7 @@ namespace lanroDor
 
                 Dispatcher.BeginInvoke(new Action<UpdateStep, int>(UpdateDisplay), UpdateStep.StartServer, -1);
 
+                serverStopped = false;
                 if (!LaunchServerAndTray())
                 {
                     Dispatcher.BeginInvoke(new Action(CancelUpdate));
@@ -857,6 +874,8 @@ namespace lanroDor
             catch (Exception e)
             {
                 DebugLogger.WriteExceptionWithComments(e, "SERVER UPDATE EXCEPTION");
+                if (serverStopped)
+                    LaunchServerAndTray();
                 System.Windows.MessageBox.Show(StringExt.GetStringFromResource("UpdaterMainFormExceptionMessageBoxText"),
                     StringExt.GetStringFromResource("UpdaterMainFormExceptionUpdateErrorText"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
