@@ -911,7 +911,7 @@ namespace lanroDor
         {
             txtStep.Text =
                 string.Format(StringExt.GetStringFromResource("UpdaterMainFormLblStepText"), (int)step + 1,
-                              11);
+                              (int)UpdateStep.zCount);
 
             pgbStatus.IsIndeterminate = progress < 0;
             if (progress > -1 && progress < 100)
