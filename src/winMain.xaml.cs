@@ -31,7 +31,7 @@ namespace lanroDor
     public partial class winMain : Window
     {
         private AldenoUpdateStream _update;
-        #region Variable Decleration
+        #region Constructor
 
         public winMain()
         {
@@ -51,7 +51,7 @@ namespace lanroDor
             Loaded += winMain_Loaded;
         }
 
-        #endregion // Variable Decleration
+        #endregion // Constructor
 
         #region Variable declaration
 
@@ -148,7 +148,7 @@ namespace lanroDor
         }
         #endregion // Login
 
-        #region CheckAndDoUpdate
+        #region Worker Thread Code
         private void MainForm_Shown(object sender, EventArgs e)
         {
             _workThread = new Thread(CheckAndDoUpdate) { IsBackground = true };
