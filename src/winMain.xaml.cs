@@ -528,15 +528,15 @@ namespace lanroDor
             {
                 if (serverService.Status != ServiceControllerStatus.StartPending)
                     serverService.Start();
-                var tryStopCount = 0;
+                var tryStartCount = 0;
                 while (serverService.Status == ServiceControllerStatus.StartPending &&
-                       tryStopCount < waitTimeOut)
+                       tryStartCount < waitTimeOut)
                 {
-                    tryStopCount++;
+                    tryStartCount++;
                     Thread.Sleep(sleepTime);
                     serverService.Refresh();
                 }
-                return tryStopCount < waitTimeOut;
+                return tryStartCount < waitTimeOut;
             }
             return true;
         }
@@ -639,28 +639,28 @@ namespace lanroDor
         private bool ApplyUpdaterUpdate()
         {
             var aldenoInstall = AldenoInstalls.Instance.Server.InstallDir;
-            var updatesDir = Path.Combine(aldenoInstall, "Updater");
+            var updaterDir = Path.Combine(aldenoInstall, "Updater");
             //check if there's a UU.zip lying around and delete it.
-            var tempUpdaterZip = Path.Combine(updatesDir, "UU.zip");
+            var tempUpdaterZip = Path.Combine(updaterDir, "UU.zip");
             if (File.Exists(tempUpdaterZip))
                 File.Delete(tempUpdaterZip);
             //check the version of the updater let's compare it to the latest version
-            var updatesDir2 = Path.Combine(aldenoInstall, "Updates");
+            var updatesDir = Path.Combine(aldenoInstall, "Updates");
             //move updater out to temporary folder
             Version myVersion;
             if (!Version.TryParse(_myVersion, out myVersion) || myVersion < new Version(_update.UpdateInfo.Version))
             {
-                var updateFile = Path.Combine(updatesDir2, CreateUpdateFileName(_update.UpdateInfo.Version));
+                var updateFile = Path.Combine(updatesDir, CreateUpdateFileName(_update.UpdateInfo.Version));
                 if (File.Exists(updateFile))
                 {
                     var fast = new FastZip();
-                    fast.ExtractZip(updateFile, updatesDir, FastZip.Overwrite.Always, s => true, "UU.zip", "", true);
+                    fast.ExtractZip(updateFile, updaterDir, FastZip.Overwrite.Always, s => true, "UU.zip", "", true);
                     if (File.Exists(tempUpdaterZip))
                     {
                         System.Windows.MessageBox.Show(StringExt.GetStringFromResource("UpdaterMainformIfZipFileMessageBoxText"),
                                         StringExt.GetStringFromResource("UpdaterMainFormRestartUpdaterText"), MessageBoxButton.OK, MessageBoxImage.Information);
                         //restart updater
-                        var suuPath = Path.Combine(updatesDir, "SUU");
+                        var suuPath = Path.Combine(updaterDir, "SUU");
                         suuPath = Path.Combine(suuPath, "SUU.exe");
 
                         new Process
