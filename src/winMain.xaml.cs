@@ -241,8 +241,7 @@ namespace lanroDor
 
         private bool AreProcessesStillRunning()
         {
-            var allProcesses = Process.GetProcesses();
-            foreach (var process in allProcesses)
+            foreach (var process in Process.GetProcesses())
             {
                 if (processesToKill.Contains(process.ProcessName))
                     return true;
@@ -280,7 +279,7 @@ namespace lanroDor
 
             if (!RecentBackup(backupDir))
             {
-                if (MessageBoxResult.Yes == System.Windows.MessageBox.Show(string.Format(StringExt.GetStringFromResource("UpdaterMainFormBackupConsent")), StringExt.GetStringFromResource("UpdaterMainFormUpdateAvailableText"), MessageBoxButton.YesNo, MessageBoxImage.Information))
+                if (MessageBoxResult.Yes == System.Windows.MessageBox.Show(StringExt.GetStringFromResource("UpdaterMainFormBackupConsent"), StringExt.GetStringFromResource("UpdaterMainFormUpdateAvailableText"), MessageBoxButton.YesNo, MessageBoxImage.Information))
                 {
                     var databaseProvider = ServerSettings.Instance.SelectedDatabaseProvider;
                     try
@@ -342,7 +341,7 @@ namespace lanroDor
                     {
                         DebugLogger.WriteExceptionWithComments(e, "Failed during to create a backup of the database!");
                         System.Windows.MessageBox.Show(
-                            string.Format(StringExt.GetStringFromResource("UpdaterMainFormBackupError")),
+                            StringExt.GetStringFromResource("UpdaterMainFormBackupError"),
                             StringExt.GetStringFromResource("UpdaterMainFormUpdateErrorText"), MessageBoxButton.OK,
                             MessageBoxImage.Error);
                     }
@@ -350,7 +349,7 @@ namespace lanroDor
                 }
                 else
                 {
-                    System.Windows.MessageBox.Show(string.Format(StringExt.GetStringFromResource("UpdaterMainFormBackupConsentDeny")), StringExt.GetStringFromResource("UpdaterMainFormUpdateAvailableText"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    System.Windows.MessageBox.Show(StringExt.GetStringFromResource("UpdaterMainFormBackupConsentDeny"), StringExt.GetStringFromResource("UpdaterMainFormUpdateAvailableText"), MessageBoxButton.OK, MessageBoxImage.Warning);
                     return true;
                 }
             }
@@ -448,8 +447,7 @@ namespace lanroDor
         private bool LaunchServerAndTray()
         {
             // Just to make sure that processes are closed
-            var procs = AreProcessesStillRunning(); 
-            if (procs)
+            if (AreProcessesStillRunning())
             {
                 KillServerAndTray();
             }
@@ -759,8 +757,7 @@ namespace lanroDor
             {
                 Array.Sort(files);
                 var fileName = Path.GetFileNameWithoutExtension(files[files.Length - 1]);
-                var version = Regex.Replace(fileName, @"[^\d.]", "").Trim(new char[] { '.' });
-                return version;
+                return Regex.Replace(fileName, @"[^\d.]", "").Trim(new char[] { '.' });
             }
             return string.Empty;
         }

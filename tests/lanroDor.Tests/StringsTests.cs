@@ -21,10 +21,7 @@ namespace lanroDor.Tests
             { "UpdaterMainFormCurrentVersionGoodText", 1 },
             { "UpdaterMainFormServerErrorRestartMessageText", 1 },
             { "UpdaterMainFormUpdateReturnInfoMessageBoxText", 1 },
-            { "UpdaterMainFormALDENOUpdatedVersionText", 1 },
-            { "UpdaterMainFormBackupConsent", 0 },
-            { "UpdaterMainFormBackupError", 0 },
-            { "UpdaterMainFormBackupConsentDeny", 0 }
+            { "UpdaterMainFormALDENOUpdatedVersionText", 1 }
         };
 
         [Fact]
